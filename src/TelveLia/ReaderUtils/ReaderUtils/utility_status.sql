@@ -1,0 +1,12 @@
+CREATE TABLE IF NOT EXISTS utility_status (
+	id INT AUTO_INCREMENT PRIMARY KEY,
+	Module VARCHAR(64),
+	UtilityName VARCHAR(128),
+	Status CHAR(1),
+	StatusDetail TEXT,
+	StatusTime TIMESTAMP DEFAULT CURRENT_TIMESTAMP,
+	NextRunTime DATETIME,
+	Version VARCHAR(32),
+	SystemIP VARCHAR(45),
+	SystemName VARCHAR(64)
+);
