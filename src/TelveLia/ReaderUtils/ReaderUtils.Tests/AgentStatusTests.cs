@@ -55,6 +55,7 @@ namespace ReaderUtils.Tests
 			Assert.True(agent.HeartBeat(false, "second run", 10), agent.errMsg);
 			object[] updated = Assert.Single(Query(m_select));
 			Assert.Equal(new object[] { row[0], "R", "second run" }, new object[] { updated[0], updated[2], updated[3] });
+			Assert.InRange(Convert.ToInt64(updated[4]), 599L, 601L);
 
 			Query("INSERT INTO utility_status (UtilityName) VALUES ('ReaderUtils.Tests'), ('ReaderUtils.Tests')");
 			Assert.True(agent.HeartBeat(true, "third run", 5), agent.errMsg);
