@@ -32,13 +32,22 @@ namespace ReaderUtils.Tests
 		private const string m_select = "SELECT id, Module, Status, StatusDetail, TIMESTAMPDIFF(SECOND, StatusTime, NextRunTime) FROM utility_status WHERE UtilityName = 'ReaderUtils.Tests' ORDER BY id";
 
 		[Fact]
-		public void ConnectFailureLeavesDatabaseNotSetup()
+		public void ConnectFailureFailsHeartBeat()
 		{
 			AgentStatus agent = new AgentStatus("localhost", 1, "readerutils", "readerutils", "readerutils");
 			Assert.StartsWith("Error connecting to the database", agent.errMsg);
 
 			Assert.False(agent.HeartBeat(true, "up", 5));
 			Assert.Equal("Database not setup", agent.errMsg);
+
+			// Set up fine, but the database is gone by the time HeartBeat connects.
+			agent = new AgentStatus("localhost", 3306, "readerutils_empty", "readerutils", "readerutils");
+			Query("DROP DATABASE readerutils_empty");
+			MySqlConnection.ClearAllPools();
+			bool result = agent.HeartBeat(true, "up", 5);
+			Query("CREATE DATABASE readerutils_empty");
+			Assert.False(result);
+			Assert.StartsWith("Error connecting to the database", agent.errMsg);
 		}
 
 		[Fact]

@@ -159,6 +159,10 @@ namespace ReaderUtils
 						m_dbCommand.ExecuteNonQuery();
 					}
 				}
+				else
+				{
+					return false;
+				}
 			}
 			catch (Exception e)
 			{
