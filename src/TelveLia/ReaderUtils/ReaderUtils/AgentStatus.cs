@@ -114,14 +114,12 @@ namespace ReaderUtils
 					{
 						dReader.Read();
 
-						int id = dReader.GetInt32(0);
-						int firstId = id;
+						int firstId = dReader.GetInt32(0);
 						List<int> duplicateIds = new List<int>();
 
 						while (dReader.Read())
 						{
-							id = dReader.GetInt32(0);
-							duplicateIds.Add(id);
+							duplicateIds.Add(dReader.GetInt32(0));
 						}
 
 						dReader.Close();
