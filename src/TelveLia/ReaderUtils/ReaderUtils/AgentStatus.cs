@@ -14,7 +14,7 @@ namespace ReaderUtils
 		private string m_ip;
 		private bool m_dbOK;
 		private string m_version = System.Reflection.Assembly.GetCallingAssembly().GetName().Version.ToString();
-		private string m_reader = System.Reflection.Assembly.GetCallingAssembly().GetName().Name;
+		private string m_utilityName = System.Reflection.Assembly.GetCallingAssembly().GetName().Name;
 
 		public string errMsg = string.Empty;
 
@@ -107,7 +107,7 @@ namespace ReaderUtils
 
 					m_dbCommand.Parameters.Clear();
 					m_dbCommand.CommandText = "SELECT id FROM utility_status WHERE utilityName = @utilityName";
-					m_dbCommand.Parameters.AddWithValue("@utilityName", m_reader);
+					m_dbCommand.Parameters.AddWithValue("@utilityName", m_utilityName);
 
 					dReader = m_dbCommand.ExecuteReader();
 					if (dReader.HasRows)
@@ -147,7 +147,7 @@ namespace ReaderUtils
 
 						m_dbCommand.Parameters.Clear();
 						m_dbCommand.CommandText = "INSERT INTO utility_status (Module, UtilityName, Status, StatusDetail, NextRunTime, Version, SystemIP, SystemName) VALUES (\"Super Ticker\", @utilityName, @status, @detail, CURRENT_TIMESTAMP+INTERVAL @minutes MINUTE, @version, @ip, @systemName)";
-						m_dbCommand.Parameters.AddWithValue("@utilityName", m_reader);
+						m_dbCommand.Parameters.AddWithValue("@utilityName", m_utilityName);
 						m_dbCommand.Parameters.AddWithValue("@status", status);
 						m_dbCommand.Parameters.AddWithValue("@detail", message);
 						m_dbCommand.Parameters.AddWithValue("@minutes", minutes);
